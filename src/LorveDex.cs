@@ -12,7 +12,7 @@ namespace LorveDex
 			FileStream FichierAcompresser = null;
 			GZipStream FichierCompresse = null;
 			FichierAcompresser = new FileStream(NomFichierACompresser, FileMode.Open, FileAccess.Read, FileShare.Read);
-			Buffer = new byte[ Convert.ToInt32(FichierAcompresser.Length) + 1];
+			Buffer = new byte[ Convert.ToInt32(FichierAcompresser.Length)];
 			FichierAcompresser.Read(Buffer, 0, Buffer.Length);
 
 			FileStream InputStream = new FileStream(NomFichierCompresse , FileMode.CreateNew, FileAccess.Write, FileShare.Read);

@@ -51,7 +51,7 @@ namespace LorveDex
 			File MonFF = new File();
 			MonFF.FileName = VFile;
 			FileStream objFS = new FileStream(VraiFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-			MonFF.Data = new byte[Convert.ToInt32(objFS.Length + 1)];
+			MonFF.Data = new byte[Convert.ToInt32(objFS.Length)];
 			objFS.Read(MonFF.Data, 0, Convert.ToInt32(objFS.Length));
 			objFS.Close();
 			Files.Add(MonFF);
