@@ -14,6 +14,7 @@ namespace LorveDex
 			FichierAcompresser = new FileStream(NomFichierACompresser, FileMode.Open, FileAccess.Read, FileShare.Read);
 			Buffer = new byte[ Convert.ToInt32(FichierAcompresser.Length)];
 			FichierAcompresser.Read(Buffer, 0, Buffer.Length);
+			FichierAcompresser.Close();
 
 			FileStream InputStream = new FileStream(NomFichierCompresse , FileMode.CreateNew, FileAccess.Write, FileShare.Read);
 			FichierCompresse = new GZipStream(InputStream, CompressionMode.Compress);
@@ -38,6 +39,7 @@ namespace LorveDex
 			System.IO.FileInfo FF = new FileInfo(sArchiveFile);
 			byte[] Buffer = new byte[Convert.ToInt32(FF.Length) * 20 + 1];
 			   int nbByte = ReadAllBytesFromStream(uzipStream, ref Buffer);
+			uzipStream.Close();
 				
 			outputStream = new FileStream(sDecompressedFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);								
 				

@@ -77,7 +77,7 @@ namespace LorveDex
 				if (((File)Files[i]).FileName == VFile)
 					break;
 			}
-			if (((File)Files[i]).FileName == VFile)
+			if (i <= Files.Count && ((File)Files[i]).FileName == VFile)
 			{
 				FileStream OutputStream = new FileStream(pDestination, FileMode.Create);
 				OutputStream.Write(((File)Files[i]).Data, 0, ((File)Files[i]).Data.Length);
@@ -94,9 +94,14 @@ namespace LorveDex
 			if (!My.MyProject.Computer.FileSystem.DirectoryExists(pDestinationPath))
 				My.MyProject.Computer.FileSystem.CreateDirectory(pDestinationPath);
 
+			string Dossier = System.IO.Path.GetFullPath(pDestinationPath + "\\");
 			foreach (File element in Files)
 			{
-				FileStream objFS = new FileStream(pDestinationPath + "\\" + element.FileName, FileMode.Create);
+				//le fichier doit rester dans le dossier de destination
+				string Chemin = pDestinationPath + "\\" + element.FileName;
+				if (!System.IO.Path.GetFullPath(Chemin).StartsWith(Dossier))
+					throw new Exception("Fichier " + element.FileName + " hors du dossier " + pDestinationPath);
+				FileStream objFS = new FileStream(Chemin, FileMode.Create);
 				objFS.Write(element.Data, 0, element.Data.Length);
 				objFS.Close();
 			}
@@ -163,7 +168,7 @@ namespace LorveDex
 		{
 			byte[] bytes = null;
 			GZipStream uzipStream = null;
-			FileStream FF = new FileStream(pGzFileName, FileMode.Open);
+			FileStream FF = new FileStream(pGzFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 			if (DecryptPassword != "")
 			{
 
@@ -172,6 +177,7 @@ namespace LorveDex
 				byte[] key = new System.Text.UTF8Encoding().GetBytes(MotDePasse);
 				bytes = new byte[Convert.ToInt32(FF.Length + 1)];
 				FF.Read(bytes, 0, Convert.ToInt32(FF.Length));
+				FF.Close();
 
 				System.Security.Cryptography.TripleDESCryptoServiceProvider des = new System.Security.Cryptography.TripleDESCryptoServiceProvider();
 				System.Security.Cryptography.ICryptoTransform decryptor = des.CreateDecryptor(key, IV);
@@ -202,9 +208,25 @@ namespace LorveDex
 			MemoryStream msOut = new MemoryStream();
 			msOut.Write(bytes, 0, Convert.ToInt32(bytes.Length));
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter Formatteur = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+			Formatteur.Binder = new LecteurArchive();
 			msOut.Position = 0;
 			this.Files = (Microsoft.VisualBasic.Collection)Formatteur.Deserialize(msOut);
 
+		}
+
+		//on ne relit d'une archive que la collection, ses fichiers et la culture de la collection
+		private class LecteurArchive : System.Runtime.Serialization.SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				if (typeName == typeof(Microsoft.VisualBasic.Collection).FullName)
+					return typeof(Microsoft.VisualBasic.Collection);
+				if (typeName == typeof(File).FullName)
+					return typeof(File);
+				if (assemblyName.StartsWith("mscorlib,") && typeName.StartsWith("System.Globalization."))
+					return Type.GetType(typeName + ", " + assemblyName);
+				throw new System.Runtime.Serialization.SerializationException("Type " + typeName + " refusé dans l'archive LorveDexMultiFiles");
+			}
 		}
 	}
 }

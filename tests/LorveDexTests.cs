@@ -113,6 +113,12 @@ namespace LorveDex.Tests
 			Assert.Equal(2, Lecture.Files.Count);
 			Assert.Equal("a.txt", ((LorveDexMultiFiles.File)Lecture.Files[1]).FileName);
 			Assert.Equal(Binaire, ((LorveDexMultiFiles.File)Lecture.Files[2]).Data);
+
+			//une archive qui tient autre chose que des fichiers est refusee
+			LorveDexMultiFiles Autre = Archive();
+			Autre.Files.Add(new System.Collections.ArrayList());
+			Autre.WriteToGz(Chemin("autre.gz"));
+			Assert.Throws<System.Runtime.Serialization.SerializationException>(() => Lecture.ReadFromGz(Chemin("autre.gz")));
 		}
 
 		[Fact]
@@ -149,6 +155,13 @@ namespace LorveDex.Tests
 			Archive().ExportAllFiles(Chemin("out", "sous"));
 			Assert.Equal(Texte, System.IO.File.ReadAllBytes(Chemin("out", "sous", "a.txt")));
 			Assert.Equal(Binaire, System.IO.File.ReadAllBytes(Chemin("out", "sous", "b.bin")));
+
+			//un nom qui sort du dossier de destination n'est pas ecrit
+			System.IO.File.WriteAllBytes(Chemin("c.txt"), Texte);
+			LorveDexMultiFiles Hors = Archive();
+			Hors.AddFile(Path.Combine("..", "c.txt"));
+			Assert.Throws<Exception>(() => Hors.ExportAllFiles(Chemin("out", "sous")));
+			Assert.False(System.IO.File.Exists(Chemin("out", "c.txt")));
 		}
 	}
 }
