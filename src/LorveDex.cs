@@ -16,8 +16,8 @@ namespace LorveDex
 			FichierAcompresser.Read(Buffer, 0, Buffer.Length);
 			FichierAcompresser.Close();
 
-			FileStream InputStream = new FileStream(NomFichierCompresse , FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-			FichierCompresse = new GZipStream(InputStream, CompressionMode.Compress);
+			FileStream OutputStream = new FileStream(NomFichierCompresse , FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+			FichierCompresse = new GZipStream(OutputStream, CompressionMode.Compress);
 			FichierCompresse.Write(Buffer, 0, Buffer.Length);
 			if (FichierAcompresser != null)
 				FichierAcompresser.Close();
@@ -25,8 +25,8 @@ namespace LorveDex
 			if (FichierCompresse != null)
 				FichierCompresse.Close();
 
-			if (InputStream != null)
-				InputStream.Close();
+			if (OutputStream != null)
+				OutputStream.Close();
 		}
 
 		public static void FileDecompress(string sArchiveFile, string sDecompressedFile)

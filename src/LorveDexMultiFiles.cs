@@ -122,11 +122,11 @@ namespace LorveDex
 
 			//On Zippe les données
 			MemoryStream ms = new MemoryStream();
-			dynamic objCS = new GZipStream(ms, CompressionMode.Compress);
+			GZipStream objGzip = new GZipStream(ms, CompressionMode.Compress);
 
-			objCS.Write(bytes, 0, bytes.Length);
-			objCS.Flush();
-			objCS.Close();
+			objGzip.Write(bytes, 0, bytes.Length);
+			objGzip.Flush();
+			objGzip.Close();
 			bytes = ms.ToArray();
 
 
