@@ -130,7 +130,7 @@ namespace LorveDex
 					objGzip = new GZipStream(Fs, CompressionMode.Decompress);
 					System.IO.FileInfo FF = new FileInfo(pSourceFile);
 					byte[] Buffer = new byte[Convert.ToInt32(FF.Length) * 20 + 1];
-					int nbByte = ReadAllBytesFromStream(objGzip, ref Buffer);
+					ReadAllBytesFromStream(objGzip, ref Buffer);
 					if (Fs != null)
 						Fs.Close();
 					if (objGzip != null)

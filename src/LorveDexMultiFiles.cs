@@ -188,8 +188,8 @@ namespace LorveDex
 				ms.Position = 0;
 
 				uzipStream = new GZipStream(ms, CompressionMode.Decompress);
-				bytes = new byte[Convert.ToInt32(bytes.Length * 20 + 1)];
-				long nbByte = LorveDex.ReadAllBytesFromStream(uzipStream, ref bytes);
+				bytes = new byte[bytes.Length * 20 + 1];
+				LorveDex.ReadAllBytesFromStream(uzipStream, ref bytes);
 				CS.Close();
 				uzipStream.Close();
 			}
@@ -197,7 +197,7 @@ namespace LorveDex
 			{
 				uzipStream = new GZipStream(FF, CompressionMode.Decompress);
 				bytes = new byte[Convert.ToInt32((FF.Length * 20) + 1)];
-				long nbByte = LorveDex.ReadAllBytesFromStream(uzipStream, ref bytes);
+				LorveDex.ReadAllBytesFromStream(uzipStream, ref bytes);
 				uzipStream.Close();
 			}
 			FF.Close();
@@ -206,7 +206,7 @@ namespace LorveDex
 
 			//on deserialise
 			MemoryStream msOut = new MemoryStream();
-			msOut.Write(bytes, 0, Convert.ToInt32(bytes.Length));
+			msOut.Write(bytes, 0, bytes.Length);
 			System.Runtime.Serialization.Formatters.Binary.BinaryFormatter Formatteur = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
 			Formatteur.Binder = new LecteurArchive();
 			msOut.Position = 0;
